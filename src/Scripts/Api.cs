@@ -133,7 +133,7 @@ namespace AlsaTor
         public static Task<CreatureSync> Creatures(string code, long after, int wait)
             => Get<CreatureSync>("/api/rooms/" + code + "/creatures?after=" + after + "&wait=" + wait, wait + 15);
 
-        public static async Task<ScanResult> Scan(string code, byte[] jpg, string artist, string species)
+        public static async Task<ScanResult> Scan(string code, byte[] jpg, string artist = null, string species = null)
         {
             var form = new List<IMultipartFormSection>
             {

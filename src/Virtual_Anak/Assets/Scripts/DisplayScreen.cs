@@ -234,8 +234,8 @@ public class DisplayScreen : AppScreen {
             // Rig dan gambar dimuat bersamaan; kalau gagal dicoba lagi hingga empat kali.
             for (int attempt = 0; attempt < 4; attempt++) {
                 try {
-                    Task<RigData> r = Api.Rig(c.rig);
-                    Task<Texture2D> t = Api.Texture(c.texture);
+                    System.Threading.Tasks.Task<RigData> r = Api.Rig(c.rig);
+                    System.Threading.Tasks.Task<Texture2D> t = Api.Texture(c.texture);
                     RigData rig = await r;
                     Texture2D tex = await t;
 
@@ -453,7 +453,7 @@ public class DisplayScreen : AppScreen {
         t.horizontalOverflow = HorizontalWrapMode.Overflow;
         Ui.Stretch(t.transform as RectTransform, 98, 0, 16, 0);
 
-        Image gear = Ui.IconButton(_hud, "ic_gear", Palette.A(Palette.Ink, 0.35f), Palette.White, OpenSettings, 96);
+        Button gear = Ui.IconButton(_hud, "ic_gear", Palette.A(Palette.Ink, 0.35f), Palette.White, OpenSettings, 96);
         Ui.Place(gear.transform as RectTransform, new Vector2(1, 1), new Vector2(-32, -28), new Vector2(96, 96));
 
         _qrCard = null;

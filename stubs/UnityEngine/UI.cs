@@ -1,0 +1,247 @@
+// Stand-in for the Unity engine's UI, EventSystems and Events (not Unity's code): the components
+// hold their values and no layout is computed; buttons and fields answer the player's input lines.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine.EventSystems;
+
+namespace UnityEngine
+{
+    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum HorizontalWrapMode { Wrap, Overflow }
+    public enum VerticalWrapMode { Truncate, Overflow }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public class UnityEvent
+    {
+        readonly List<UnityAction> _calls = new List<UnityAction>();
+        public void AddListener(UnityAction a) => _calls.Add(a);
+        public void RemoveListener(UnityAction a) => _calls.Remove(a);
+        public void Invoke() { foreach (var a in _calls.ToList()) a(); }
+    }
+
+    public class UnityEvent<T0>
+    {
+        readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
+        public void AddListener(UnityAction<T0> a) => _calls.Add(a);
+        public void RemoveListener(UnityAction<T0> a) => _calls.Remove(a);
+        public void Invoke(T0 v) { foreach (var a in _calls.ToList()) a(v); }
+    }
+}
+
+namespace UnityEngine.EventSystems
+{
+    public class BaseEventData { public BaseEventData(EventSystem es) { } }
+    public class PointerEventData : BaseEventData { public PointerEventData(EventSystem es) : base(es) { } }
+    public interface IEventSystemHandler { }
+    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData e); }
+    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData e); }
+    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData e); }
+    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData e); }
+    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData e); }
+
+    public class UIBehaviour : MonoBehaviour { }
+    public class StandaloneInputModule : UIBehaviour { }
+
+    public class EventSystem : UIBehaviour
+    {
+        static EventSystem _current;
+        public static EventSystem current => _current ? _current : null;
+        public GameObject currentSelectedGameObject { get; private set; }
+        void OnEnable() => _current = this;
+
+        public void SetSelectedGameObject(GameObject go, BaseEventData data = null)
+        {
+            if (go == currentSelectedGameObject) return;
+            data ??= new BaseEventData(this);
+            var old = currentSelectedGameObject;
+            currentSelectedGameObject = go;
+            if (old) foreach (var h in old.GetComponents<IDeselectHandler>()) h.OnDeselect(data);
+            if (go) foreach (var h in go.GetComponents<ISelectHandler>()) h.OnSelect(data);
+        }
+
+        /// <summary>True when the mouse is over an active raycast target of the UI.</summary>
+        public bool IsPointerOverGameObject(int pointerId = -1)
+        {
+            var p = (Vector2)Input.mousePosition;
+            return Object.FindObjectsByType<UI.Graphic>(FindObjectsSortMode.None).Any(g =>
+                g.raycastTarget && g.enabled && g.GetComponentInParent<Canvas>() != null &&
+                g.GetComponentsInParent<CanvasGroup>().All(c => c.blocksRaycasts) &&
+                g.transform is RectTransform rt && rt.WorldRect().Contains(p));
+        }
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Graphic : UIBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+        public bool raycastTarget { get; set; } = true;
+        public RectTransform rectTransform => transform as RectTransform;
+    }
+
+    public class Image : Graphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public Sprite sprite { get; set; }
+        public Type type { get; set; }
+        public bool preserveAspect { get; set; }
+    }
+
+    public class RawImage : Graphic
+    {
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
+    }
+
+    public class Text : Graphic
+    {
+        public string text { get; set; } = "";
+        public Font font { get; set; }
+        public int fontSize { get; set; } = 14;
+        public TextAnchor alignment { get; set; }
+        public HorizontalWrapMode horizontalOverflow { get; set; }
+        public VerticalWrapMode verticalOverflow { get; set; }
+        public bool supportRichText { get; set; } = true;
+    }
+
+    public struct ColorBlock { public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor; }
+
+    public class Selectable : UIBehaviour
+    {
+        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public bool interactable { get; set; } = true;
+        public Transition transition { get; set; } = Transition.ColorTint;
+        public ColorBlock colors { get; set; }
+        public static Selectable[] allSelectablesArray => Object.FindObjectsByType<Selectable>(FindObjectsSortMode.None).Where(s => s.enabled).ToArray();
+
+        /// <summary>Interactable unless a parent CanvasGroup says no (up to one that ignores its parents).</summary>
+        public bool IsInteractable()
+        {
+            if (!interactable) return false;
+            foreach (var g in GetComponentsInParent<CanvasGroup>())
+            {
+                if (!g.interactable) return false;
+                if (g.ignoreParentGroups) break;
+            }
+            return true;
+        }
+    }
+
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent : Events.UnityEvent { }
+        public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+    }
+
+    public class InputField : Selectable
+    {
+        public enum ContentType { Standard, Autocorrected, IntegerNumber, DecimalNumber, Alphanumeric, Name, EmailAddress, Password, Pin, Custom }
+        public class OnChangeEvent : Events.UnityEvent<string> { }
+        public class SubmitEvent : Events.UnityEvent<string> { }
+        public OnChangeEvent onValueChanged { get; } = new OnChangeEvent();
+        public SubmitEvent onEndEdit { get; } = new SubmitEvent();
+        public int characterLimit { get; set; }
+        public ContentType contentType { get; set; }
+        public Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public Color caretColor { get; set; }
+        public int caretWidth { get; set; }
+        public bool customCaretColor { get; set; }
+        public Color selectionColor { get; set; }
+
+        string _text = "";
+        /// <summary>Keeps only what the content type allows, up to the limit, then tells onValueChanged.</summary>
+        public string text
+        {
+            get => _text;
+            set
+            {
+                var v = value ?? "";
+                if (contentType == ContentType.Alphanumeric) v = new string(v.Where(char.IsLetterOrDigit).ToArray());
+                if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
+                if (v == _text) return;
+                _text = v;
+                if (textComponent != null) textComponent.text = v;
+                if (placeholder != null) placeholder.enabled = v.Length == 0;
+                onValueChanged.Invoke(v);
+            }
+        }
+    }
+
+    public class Shadow : UIBehaviour
+    {
+        public Color effectColor { get; set; }
+        public Vector2 effectDistance { get; set; } = new Vector2(1, -1);
+        public bool useGraphicAlpha { get; set; } = true;
+    }
+    public class Outline : Shadow { }
+    public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
+    public class RectMask2D : UIBehaviour { }
+    public class GraphicRaycaster : UIBehaviour { }
+
+    public class ScrollRect : UIBehaviour
+    {
+        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public RectTransform content { get; set; }
+        public bool horizontal { get; set; } = true;
+        public MovementType movementType { get; set; }
+        public float scrollSensitivity { get; set; } = 1;
+    }
+
+    public class ContentSizeFitter : UIBehaviour
+    {
+        public enum FitMode { Unconstrained, MinSize, PreferredSize }
+        public FitMode horizontalFit { get; set; }
+        public FitMode verticalFit { get; set; }
+    }
+
+    public class LayoutElement : UIBehaviour
+    {
+        public float preferredWidth { get; set; } = -1;
+        public float preferredHeight { get; set; } = -1;
+        public float flexibleWidth { get; set; } = -1;
+    }
+
+    public class LayoutGroup : UIBehaviour
+    {
+        public RectOffset padding { get; set; } = new RectOffset();
+        public TextAnchor childAlignment { get; set; }
+    }
+
+    public class HorizontalOrVerticalLayoutGroup : LayoutGroup
+    {
+        public float spacing { get; set; }
+        public bool childControlWidth { get; set; }
+        public bool childControlHeight { get; set; }
+        public bool childForceExpandWidth { get; set; } = true;
+        public bool childForceExpandHeight { get; set; } = true;
+    }
+    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+
+    public class GridLayoutGroup : LayoutGroup
+    {
+        public Vector2 cellSize { get; set; } = new Vector2(100, 100);
+        public Vector2 spacing { get; set; }
+    }
+
+    public class CanvasScaler : UIBehaviour
+    {
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink }
+        public ScaleMode uiScaleMode { get; set; }
+        public ScreenMatchMode screenMatchMode { get; set; }
+        public Vector2 referenceResolution { get; set; } = new Vector2(800, 600);
+        public float matchWidthOrHeight { get; set; }
+
+        internal float Factor => uiScaleMode != ScaleMode.ScaleWithScreenSize ? 1 : MathF.Pow(2, Mathf.Lerp(
+            MathF.Log2(Screen.width / referenceResolution.x), MathF.Log2(Screen.height / referenceResolution.y), matchWidthOrHeight));
+    }
+}
