@@ -57,7 +57,7 @@ namespace UnityEngine
             Screen.width = width; Screen.height = height;
             Input.Clear(); QuitRequested = false; _input = null;
             PlayerPrefs.Reload();
-            Clock.Restart(); Time.time = 0; Time.deltaTime = 0; FrameCount = 0;
+            Clock.Restart(); Time.time = 0; Time.deltaTime = 0; FrameCount = 0; _last = 0;
         }
 
         /// <summary>Runs the [RuntimeInitializeOnLoadMethod] methods of the scripts, BeforeSceneLoad first.</summary>

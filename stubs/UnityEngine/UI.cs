@@ -66,14 +66,12 @@ namespace UnityEngine.EventSystems
         }
 
         /// <summary>True when the mouse is over an active raycast target of the UI.</summary>
-        public bool IsPointerOverGameObject(int pointerId = -1)
-        {
-            var p = (Vector2)Input.mousePosition;
-            return Object.FindObjectsByType<UI.Graphic>(FindObjectsSortMode.None).Any(g =>
+        public bool IsPointerOverGameObject(int pointerId = -1) => IsOverUi(Input.mousePosition);
+
+        public static bool IsOverUi(Vector2 p) => Object.FindObjectsByType<UI.Graphic>(FindObjectsSortMode.None).Any(g =>
                 g.raycastTarget && g.enabled && g.GetComponentInParent<Canvas>() != null &&
                 g.GetComponentsInParent<CanvasGroup>().All(c => c.blocksRaycasts) &&
                 g.transform is RectTransform rt && rt.WorldRect().Contains(p));
-        }
     }
 }
 

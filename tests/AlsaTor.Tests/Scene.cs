@@ -42,15 +42,39 @@ namespace AlsaTor.Tests
         protected static string Dump() => Engine.Dump();
 
         /// <summary>Runs frames until the dump holds `text` (or the condition holds), failing after `seconds`.</summary>
-        protected static void Until(string text, float seconds = 10) => Until(() => Dump().Contains(text), seconds, text);
-        protected static void Until(Func<bool> done, float seconds = 10, string what = "condition")
+        protected void Until(string text, float seconds = 10) => Until(() => Dump().Contains(text), seconds, text);
+        protected void Until(Func<bool> done, float seconds = 10, string what = "condition")
         {
             var sw = Stopwatch.StartNew();
             while (!done())
             {
-                if (sw.Elapsed.TotalSeconds > seconds) Assert.Fail("timed out waiting for " + what + "\n" + Dump());
+                if (sw.Elapsed.TotalSeconds > seconds) Assert.Fail("timed out waiting for " + what + "\n" + string.Join("\n", Log.TakeLast(20)) + "\n" + Dump());
                 Engine.Wait(0.05f);
             }
+        }
+
+        static readonly System.Net.Http.HttpClient Client = new System.Net.Http.HttpClient();
+
+        /// <summary>A call on the service stand-in, off the loop (as another device would make it).</summary>
+        protected Newtonsoft.Json.Linq.JToken Http(string method, string path, object body = null, string token = null, System.Net.Http.HttpContent content = null)
+        {
+            var req = new System.Net.Http.HttpRequestMessage(new System.Net.Http.HttpMethod(method), Svc.Url + path);
+            if (token != null) req.Headers.Add("X-Room-Token", token);
+            if (body != null) req.Content = new System.Net.Http.StringContent(Json.Write(body), System.Text.Encoding.UTF8, "application/json");
+            if (content != null) req.Content = content;
+            var text = Task.Run(async () => await (await Client.SendAsync(req)).Content.ReadAsStringAsync()).GetAwaiter().GetResult();
+            return Newtonsoft.Json.Linq.JToken.Parse(text);
+        }
+
+        /// <summary>A plain drawing: a filled box on white, as a JPEG.</summary>
+        protected static byte[] Drawing(int w = 160, int h = 120)
+        {
+            var px = new Color32[w * h];
+            for (int i = 0; i < px.Length; i++)
+                px[i] = i % w > w / 4 && i % w < w * 3 / 4 && i / w > h / 4 && i / w < h * 3 / 4 ? new Color32(200, 60, 40, 255) : new Color32(255, 255, 255, 255);
+            var tex = new Texture2D(w, h);
+            tex.SetPixels32(px);
+            return tex.EncodeToJPG(90);
         }
 
         protected string TempFile(string name) => Path.Combine(_dir, name);
