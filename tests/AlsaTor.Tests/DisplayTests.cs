@@ -239,8 +239,8 @@ namespace AlsaTor.Tests
             Assert.NotNull(Find<SpriteRenderer>("zoo_fence"));
             Assert.NotNull(Find<Transform>("sway zoo_flower"));
             var fx = Find<Transform>("FX");
-            Vector2 empty = new Vector2(300, 700);
-            Assert.DoesNotContain(W.Actors, a => a.Contains(W.Cam.ScreenToWorldPoint(empty)));
+            var empty = new[] { new Vector2(300, 700), new Vector2(1500, 650), new Vector2(900, 800), new Vector2(600, 300) }
+                .First(p => !EventSystem.IsOverUi(p) && !W.Actors.Any(a => a.Contains(W.Cam.ScreenToWorldPoint(p))));
             int before = fx.GetComponentsInChildren<SpriteRenderer>().Length;
             Click(empty);
             Assert.True(fx.GetComponentsInChildren<SpriteRenderer>().Length >= before + 6);

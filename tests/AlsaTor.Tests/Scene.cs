@@ -102,6 +102,7 @@ namespace AlsaTor.Tests
         public void Dispose()
         {
             Engine.Reset();
+            Assert.DoesNotContain(Log, l => l.StartsWith("Exception:"));
             Task.Run(() => Svc.DisposeAsync().AsTask()).GetAwaiter().GetResult();
             try { Directory.Delete(_dir, true); } catch (IOException) { }
         }
