@@ -31,6 +31,8 @@ namespace UnityEngine
         public static Action<string> Output = Console.WriteLine;
         /// <summary>The image the stand-in camera shows (-webcam FILE); null means no camera.</summary>
         public static string WebcamFile;
+        /// <summary>The angle the stand-in camera reports its frames turned by (a phone held upright says 90).</summary>
+        public static int WebcamRotation;
         /// <summary>The PlayerPrefs file; by default Unity's place on Linux.</summary>
         public static string PrefsFile;
         public static bool QuitRequested { get; internal set; }
@@ -55,7 +57,7 @@ namespace UnityEngine
             _context = new LoopContext();
             SynchronizationContext.SetSynchronizationContext(_context);
             Screen.width = width; Screen.height = height;
-            Input.Clear(); QuitRequested = false; _input = null;
+            Input.Clear(); QuitRequested = false; _input = null; WebcamRotation = 0;
             PlayerPrefs.Reload();
             Clock.Restart(); Time.time = 0; Time.deltaTime = 0; FrameCount = 0; _last = 0;
         }

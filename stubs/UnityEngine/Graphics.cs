@@ -200,7 +200,7 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public override int width => isPlaying ? base.width : 16;
         public override int height => isPlaying ? base.height : 16;
-        public int videoRotationAngle => 0;
+        public int videoRotationAngle => Engine.WebcamRotation;
         public bool videoVerticallyMirrored => false;
 
         public void Play()
