@@ -134,8 +134,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float s) { seconds = s; }
     }
 
-    public class WaitForSeconds : WaitForSecondsRealtime { public WaitForSeconds(float s) : base(s) { } }
-
     public class MonoBehaviour : Behaviour
     {
         internal override void Wake()
@@ -155,10 +153,9 @@ namespace UnityEngine
             return c;
         }
         public void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
-        public void StopAllCoroutines() { foreach (var c in Engine.Coroutines) if (c.owner == this) c.done = true; }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform _parent;
         internal readonly List<Transform> children = new List<Transform>();
@@ -170,7 +167,6 @@ namespace UnityEngine
         public Transform parent { get => _parent; set => SetParent(value, true); }
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
         public void SetParent(Transform p, bool worldPositionStays = true)
         {
@@ -303,14 +299,12 @@ namespace UnityEngine
         public static float deltaTime { get; internal set; }
         public static float unscaledTime => time;
         public static float unscaledDeltaTime => deltaTime;
-        public static int frameCount => Engine.FrameCount;
     }
 
     public static class Debug
     {
         public static void Log(object m) => Engine.Print(m?.ToString());
         public static void LogWarning(object m) => Engine.Print("Warning: " + m);
-        public static void LogError(object m) => Engine.Print("Error: " + m);
         public static void LogException(Exception e) => Engine.Print("Exception: " + e);
     }
 }

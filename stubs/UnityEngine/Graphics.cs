@@ -108,9 +108,6 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public float pixelsPerUnit { get; private set; }
         public Bounds bounds { get; private set; }
 
         public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivot, float ppu = 100, uint extrude = 0,
@@ -118,7 +115,7 @@ namespace UnityEngine
         {
             var size = new Vector3(rect.width / ppu, rect.height / ppu, 0);
             var center = new Vector3((0.5f - pivot.x) * size.x, (0.5f - pivot.y) * size.y, 0);
-            return new Sprite { texture = tex, rect = rect, pixelsPerUnit = ppu, bounds = new Bounds(center, size) };
+            return new Sprite { bounds = new Bounds(center, size) };
         }
     }
 
@@ -222,14 +219,9 @@ namespace UnityEngine
     public class AudioClip : Object
     {
         float[] _data;
-        public int samples { get; private set; }
-        public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => (float)samples / frequency;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
-            new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, _data = new float[lengthSamples * channels] };
+            new AudioClip { name = name, _data = new float[lengthSamples * channels] };
         public bool SetData(float[] data, int offset) { Array.Copy(data, 0, _data, offset, Math.Min(data.Length, _data.Length - offset)); return true; }
-        public bool GetData(float[] data, int offset) { Array.Copy(_data, offset, data, 0, Math.Min(data.Length, _data.Length - offset)); return true; }
     }
 
     /// <summary>Keeps its state; nothing sounds.</summary>
@@ -243,10 +235,9 @@ namespace UnityEngine
         public float panStereo { get; set; }
         public float spatialBlend { get; set; }
         public bool isPlaying { get; private set; }
-        public AudioClip lastOneShot { get; private set; }
         public void Play() => isPlaying = clip != null;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip c, float volumeScale = 1) => lastOneShot = c;
+        public void PlayOneShot(AudioClip c, float volumeScale = 1) { }
     }
 
     public static class AudioSettings { public static int outputSampleRate => 48000; }

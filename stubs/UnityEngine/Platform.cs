@@ -7,7 +7,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None, Tab, Return, Escape, Space, UpArrow, DownArrow, RightArrow, LeftArrow, KeypadEnter, JoystickButton0, Backspace }
+    public enum KeyCode { None, Tab, Return, Escape, UpArrow, DownArrow, RightArrow, LeftArrow, KeypadEnter, JoystickButton0 }
     public enum TouchPhase { Began, Moved, Stationary, Ended, Canceled }
     public enum ScreenOrientation { Portrait, PortraitUpsideDown, LandscapeLeft, LandscapeRight, AutoRotation }
     public enum RuntimePlatform { LinuxPlayer, Android, IPhonePlayer }
@@ -99,7 +99,6 @@ namespace UnityEngine
         public static int GetInt(string key, int fallback = 0) => Prefs.TryGetValue(key, out var v) && int.TryParse(v, out int i) ? i : fallback;
         public static void SetString(string key, string value) { Prefs[key] = value ?? ""; Save(); }
         public static void SetInt(string key, int value) { Prefs[key] = value.ToString(); Save(); }
-        public static bool HasKey(string key) => Prefs.ContainsKey(key);
         public static void DeleteKey(string key) { Prefs.Remove(key); Save(); }
         public static void Save()
         {

@@ -38,12 +38,11 @@ namespace UnityEngine.EventSystems
 {
     public class BaseEventData { public BaseEventData(EventSystem es) { } }
     public class PointerEventData : BaseEventData { public PointerEventData(EventSystem es) : base(es) { } }
-    public interface IEventSystemHandler { }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData e); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData e); }
-    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData e); }
-    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData e); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData e); }
+    public interface IPointerDownHandler { void OnPointerDown(PointerEventData e); }
+    public interface IPointerUpHandler { void OnPointerUp(PointerEventData e); }
+    public interface ISelectHandler { void OnSelect(BaseEventData e); }
+    public interface IDeselectHandler { void OnDeselect(BaseEventData e); }
+    public interface ISubmitHandler { void OnSubmit(BaseEventData e); }
 
     public class UIBehaviour : MonoBehaviour { }
     public class StandaloneInputModule : UIBehaviour { }
@@ -109,7 +108,7 @@ namespace UnityEngine.UI
         public bool supportRichText { get; set; } = true;
     }
 
-    public struct ColorBlock { public Color normalColor, highlightedColor, pressedColor, selectedColor, disabledColor; }
+    public struct ColorBlock { public Color highlightedColor, pressedColor, disabledColor; }
 
     public class Selectable : UIBehaviour
     {

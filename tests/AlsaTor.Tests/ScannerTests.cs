@@ -63,7 +63,7 @@ namespace AlsaTor.Tests
             Until("· " + code);
             Run("key Escape", "wait 0.1");
             Assert.Contains("Gabung ke layar besar", Dump());
-            Assert.False(PlayerPrefs.HasKey("scan.room"));
+            Assert.Equal("", PlayerPrefs.GetString("scan.room"));
         }
 
         [Fact]
