@@ -81,8 +81,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(t, true);
             c.Attach(this);
             Engine.Components.Add(c);
-            if (c is MonoBehaviour mb) mb.Wake();
-            else if (c is Behaviour b) b.Wake();
+            (c as Behaviour)?.Wake();
             return c;
         }
         public Component GetComponent(Type t) => components.FirstOrDefault(c => t.IsInstanceOfType(c) && !c.destroyed);

@@ -1,6 +1,4 @@
 using System.IO;
-using System.Linq;
-using System.Net.Http;
 using System.Threading.Tasks;
 using QRCoder;
 using UnityEngine;
@@ -10,7 +8,7 @@ namespace AlsaTor.Tests
 {
     public class ScannerTests : Scene
     {
-        byte[] Fetch(string path) => Task.Run(() => new HttpClient().GetByteArrayAsync(Svc.Url + path)).GetAwaiter().GetResult();
+        byte[] Fetch(string path) => Task.Run(() => Client.GetByteArrayAsync(Svc.Url + path)).GetAwaiter().GetResult();
 
         string NewRoom() => (string)Http("POST", "/api/rooms", new { theme = "zoo", name = "x" })["code"];
 
@@ -21,13 +19,7 @@ namespace AlsaTor.Tests
         string Image(string name, int w = 400, int h = 300, byte[] png = null)
         {
             var path = TempFile(name);
-            if (png == null)
-            {
-                var tex = new Texture2D(w, h);
-                tex.SetPixels32(Enumerable.Range(0, w * h).Select(i => i % w < w / 2 ? new Color32(255, 0, 0, 255) : new Color32(0, 0, 255, 255)).ToArray());
-                png = tex.EncodeToJPG(95);
-            }
-            File.WriteAllBytes(path, png);
+            File.WriteAllBytes(path, png ?? Jpeg(w, h, i => i % w < w / 2 ? new Color32(255, 0, 0, 255) : new Color32(0, 0, 255, 255), 95));
             return path;
         }
 

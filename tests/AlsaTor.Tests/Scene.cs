@@ -53,7 +53,7 @@ namespace AlsaTor.Tests
             }
         }
 
-        static readonly System.Net.Http.HttpClient Client = new System.Net.Http.HttpClient();
+        protected static readonly System.Net.Http.HttpClient Client = new System.Net.Http.HttpClient();
 
         /// <summary>A call on the service stand-in, off the loop (as another device would make it).</summary>
         protected Newtonsoft.Json.Linq.JToken Http(string method, string path, object body = null, string token = null, System.Net.Http.HttpContent content = null)
@@ -66,16 +66,17 @@ namespace AlsaTor.Tests
             return Newtonsoft.Json.Linq.JToken.Parse(text);
         }
 
-        /// <summary>A plain drawing: a filled box on white, as a JPEG.</summary>
-        protected static byte[] Drawing(int w = 160, int h = 120)
+        /// <summary>A JPEG whose pixel i (rows bottom-up) is pixel(i).</summary>
+        protected static byte[] Jpeg(int w, int h, Func<int, Color32> pixel, int quality)
         {
-            var px = new Color32[w * h];
-            for (int i = 0; i < px.Length; i++)
-                px[i] = i % w > w / 4 && i % w < w * 3 / 4 && i / w > h / 4 && i / w < h * 3 / 4 ? new Color32(200, 60, 40, 255) : new Color32(255, 255, 255, 255);
             var tex = new Texture2D(w, h);
-            tex.SetPixels32(px);
-            return tex.EncodeToJPG(90);
+            tex.SetPixels32(Enumerable.Range(0, w * h).Select(pixel).ToArray());
+            return tex.EncodeToJPG(quality);
         }
+
+        /// <summary>A plain drawing: a filled box on white, as a JPEG.</summary>
+        protected static byte[] Drawing(int w = 160, int h = 120) => Jpeg(w, h, i =>
+            i % w > w / 4 && i % w < w * 3 / 4 && i / w > h / 4 && i / w < h * 3 / 4 ? new Color32(200, 60, 40, 255) : new Color32(255, 255, 255, 255), 90);
 
         protected string TempFile(string name) => Path.Combine(_dir, name);
 
