@@ -73,7 +73,8 @@ namespace UnityEngine
             foreach (var (m, _) in methods) m.Invoke(null, null);
         }
 
-        /// <summary>One frame: input, pending Starts, Update, coroutines, LateUpdate, posted work, destroys.</summary>
+        /// <summary>One frame: input, pending Starts, the input module, Update, coroutines, LateUpdate, posted work,
+        /// destroys, then the layout pass.</summary>
         public static void Frame()
         {
             SynchronizationContext.SetSynchronizationContext(_context);
@@ -89,6 +90,8 @@ namespace UnityEngine
                 var starts = PendingStarts.ToList(); PendingStarts.Clear();
                 foreach (var mb in starts) if (mb && !mb.started) { mb.started = true; Send(mb, "Start"); }
             }
+            var events = EventSystem.current;
+            if (events != null && events.isActiveAndEnabled) Guard(events.Process);
             foreach (var c in Components.ToList())
                 if (c is MonoBehaviour mb && mb.started && mb.isActiveAndEnabled) Send(mb, "Update");
             foreach (var c in Coroutines.ToList()) if (c.frame != FrameCount && now >= c.resumeAt) Step(c);
@@ -97,7 +100,10 @@ namespace UnityEngine
                 if (c is MonoBehaviour mb && mb.started && mb.isActiveAndEnabled) Send(mb, "LateUpdate");
             for (int n = _context.Work.Count; n > 0 && _context.Work.TryDequeue(out var w); n--) Guard(() => w.Item1(w.Item2));
             FlushDestroys();
+            foreach (var g in Components.OfType<LayoutGroup>().Where(g => g.isActiveAndEnabled).OrderBy(g => Depth(g.transform)).ToList()) Guard(g.Place);
         }
+
+        static int Depth(Transform t) { int d = 0; for (; t != null; t = t._parent) d++; return d; }
 
         static void Guard(Action a)
         {
@@ -185,7 +191,7 @@ namespace UnityEngine
             switch (verb)
             {
                 case "tap": Act(() => Tap(arg)); break;
-                case "type": Act(() => { var f = Field(); if (f != null) f.text = arg; else Print("no input field"); }); break;
+                case "type": Act(() => { var f = Field(); if (f != null) { f.text = arg; EventSystem.current?.SetSelectedGameObject(f.gameObject); } else Print("no input field"); }); break;
                 case "enter": Act(() => { Input.Press(KeyCode.Return); var f = Field(); if (f != null) f.onEndEdit.Invoke(f.text); }); break;
                 case "key": Act(() => Input.Press(Enum.Parse<KeyCode>(arg, true))); break;
                 case "click": Act(() => Input.Click(new Vector3(F(nums[0]), F(nums[1]), 0))); break;

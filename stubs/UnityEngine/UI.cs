@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's UI, EventSystems and Events (not Unity's code): the components
-// hold their values and no layout is computed; buttons and fields answer the player's input lines.
+// hold their values, a plain layout pass places the children of layout groups (text is not measured),
+// and buttons and fields answer the player's input lines, the arrow keys and Return.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,7 +46,47 @@ namespace UnityEngine.EventSystems
     public interface ISubmitHandler { void OnSubmit(BaseEventData e); }
 
     public class UIBehaviour : MonoBehaviour { }
-    public class StandaloneInputModule : UIBehaviour { }
+    /// <summary>Arrows move the selection to the nearest usable Selectable that way; Return, KeypadEnter or
+    /// JoystickButton0 (a TV remote's OK) submit it.</summary>
+    public class StandaloneInputModule : UIBehaviour
+    {
+        static readonly (KeyCode key, Vector2 way)[] Moves =
+            { (KeyCode.UpArrow, new Vector2(0, 1)), (KeyCode.DownArrow, new Vector2(0, -1)), (KeyCode.LeftArrow, new Vector2(-1, 0)), (KeyCode.RightArrow, new Vector2(1, 0)) };
+
+        internal void Process(EventSystem es)
+        {
+            var selected = es.currentSelectedGameObject;
+            if (!selected) return;
+            var data = new BaseEventData(es);
+            if (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter) || Input.GetKeyDown(KeyCode.JoystickButton0))
+                foreach (var h in selected.GetComponents<ISubmitHandler>()) h.OnSubmit(data);
+            else foreach (var (key, way) in Moves)
+                if (Input.GetKeyDown(key))
+                {
+                    var next = Nearest(selected, way);
+                    if (next != null) es.SetSelectedGameObject(next.gameObject, data);
+                    return;
+                }
+        }
+
+        /// <summary>The usable Selectable that lies that way with the least distance, sideways distance counting double.</summary>
+        static UI.Selectable Nearest(GameObject from, Vector2 way)
+        {
+            var at = Centre(from.transform);
+            UI.Selectable best = null;
+            float bestScore = float.MaxValue;
+            foreach (var s in UI.Selectable.allSelectablesArray)
+            {
+                if (s.gameObject == from || !s.isActiveAndEnabled || !s.IsInteractable()) continue;
+                var d = Centre(s.transform) - at;
+                float along = d.x * way.x + d.y * way.y, score = along + 2 * Math.Abs(d.x * way.y - d.y * way.x);
+                if (along > 0 && score < bestScore) { bestScore = score; best = s; }
+            }
+            return best;
+        }
+
+        static Vector2 Centre(Transform t) => t is RectTransform r ? r.WorldRect().center : (Vector2)t.position;
+    }
 
     public class EventSystem : UIBehaviour
     {
@@ -53,6 +94,9 @@ namespace UnityEngine.EventSystems
         public static EventSystem current => _current ? _current : null;
         public GameObject currentSelectedGameObject { get; private set; }
         void OnEnable() => _current = this;
+
+        /// <summary>The input module's turn, first in the frame's Update as in Unity.</summary>
+        internal void Process() { var m = GetComponent<StandaloneInputModule>(); if (m != null && m.enabled) m.Process(this); }
 
         public void SetSelectedGameObject(GameObject go, BaseEventData data = null)
         {
@@ -131,10 +175,11 @@ namespace UnityEngine.UI
         }
     }
 
-    public class Button : Selectable
+    public class Button : Selectable, ISubmitHandler
     {
         public class ButtonClickedEvent : Events.UnityEvent { }
         public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
+        public void OnSubmit(BaseEventData e) { if (isActiveAndEnabled && IsInteractable()) onClick.Invoke(); }
     }
 
     public class InputField : Selectable
@@ -210,6 +255,23 @@ namespace UnityEngine.UI
     {
         public RectOffset padding { get; set; } = new RectOffset();
         public TextAnchor childAlignment { get; set; }
+
+        /// <summary>The layout pass's turn: places the active children inside the padding.</summary>
+        internal virtual void Place() { }
+
+        protected List<RectTransform> Children => transform.children.OfType<RectTransform>().Where(c => c.gameObject.activeSelf).ToList();
+        protected Vector2 Inner { get { var r = ((RectTransform)transform).rect; return new Vector2(r.width - padding.left - padding.right, r.height - padding.top - padding.bottom); } }
+        //  How far along the spare room the children sit: 0 left or top, 0.5 centre, 1 right or bottom.
+        protected float AlignX => (int)childAlignment % 3 * 0.5f;
+        protected float AlignY => (int)childAlignment / 3 * 0.5f;
+
+        /// <summary>Puts a child at x, y measured from the group's top left corner inside the padding.</summary>
+        protected void Set(RectTransform c, float x, float y, Vector2 size)
+        {
+            c.anchorMin = c.anchorMax = new Vector2(0, 1);
+            c.sizeDelta = size;
+            c.anchoredPosition = new Vector2(padding.left + x + size.x * c.pivot.x, -(padding.top + y + size.y * (1 - c.pivot.y)));
+        }
     }
 
     public class HorizontalOrVerticalLayoutGroup : LayoutGroup
@@ -219,6 +281,33 @@ namespace UnityEngine.UI
         public bool childControlHeight { get; set; }
         public bool childForceExpandWidth { get; set; } = true;
         public bool childForceExpandHeight { get; set; } = true;
+
+        /// <summary>One after another along the axis; a child's size is its LayoutElement's preferred one, else its own,
+        /// stretched across the axis where the group forces expansion.</summary>
+        internal override void Place()
+        {
+            bool vertical = this is VerticalLayoutGroup;
+            var children = Children;
+            var inner = Inner;
+            var sizes = children.Select(c =>
+            {
+                var le = c.GetComponent<LayoutElement>();
+                var size = c.rect.size;
+                if (le != null && le.enabled && le.preferredWidth >= 0) size.x = le.preferredWidth;
+                if (le != null && le.enabled && le.preferredHeight >= 0) size.y = le.preferredHeight;
+                if (vertical && childForceExpandWidth) size.x = inner.x;
+                if (!vertical && childForceExpandHeight) size.y = inner.y;
+                return size;
+            }).ToList();
+            float length = sizes.Sum(s => vertical ? s.y : s.x) + spacing * (children.Count - 1);
+            float at = vertical ? (inner.y - length) * AlignY : (inner.x - length) * AlignX;
+            for (int i = 0; i < children.Count; i++)
+            {
+                var s = sizes[i];
+                if (vertical) { Set(children[i], (inner.x - s.x) * AlignX, at, s); at += s.y + spacing; }
+                else { Set(children[i], at, (inner.y - s.y) * AlignY, s); at += s.x + spacing; }
+            }
+        }
     }
     public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
     public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
@@ -227,6 +316,20 @@ namespace UnityEngine.UI
     {
         public Vector2 cellSize { get; set; } = new Vector2(100, 100);
         public Vector2 spacing { get; set; }
+
+        /// <summary>Cells row by row, as many to a row as the width holds.</summary>
+        internal override void Place()
+        {
+            var children = Children;
+            if (children.Count == 0) return;
+            var inner = Inner;
+            int columns = Math.Clamp((int)((inner.x + spacing.x) / (cellSize.x + spacing.x)), 1, children.Count);
+            int rows = (children.Count + columns - 1) / columns;
+            float x0 = (inner.x - columns * cellSize.x - (columns - 1) * spacing.x) * AlignX;
+            float y0 = (inner.y - rows * cellSize.y - (rows - 1) * spacing.y) * AlignY;
+            for (int i = 0; i < children.Count; i++)
+                Set(children[i], x0 + i % columns * (cellSize.x + spacing.x), y0 + i / columns * (cellSize.y + spacing.y), cellSize);
+        }
     }
 
     public class CanvasScaler : UIBehaviour

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
 
@@ -53,6 +54,24 @@ namespace AlsaTor.Tests
             Assert.DoesNotContain("Tutup Virtual Anak?", Dump());
             Run("key Escape", "wait 0.1", "tap Tutup");
             Assert.True(Engine.QuitRequested);
+        }
+
+        [Fact]
+        public void ArrowsMoveTheFocusAndReturnPressesIt()
+        {
+            Start();
+            Run("wait 1", "key DownArrow");
+            var first = EventSystem.current.currentSelectedGameObject;
+            Assert.NotNull(first);
+            Run("key DownArrow");
+            Assert.NotEqual(first, EventSystem.current.currentSelectedGameObject);
+            Assert.Equal("Card Layar Besar", EventSystem.current.currentSelectedGameObject.name);
+            Run("key Return", "wait 0.2");
+            Assert.Contains("Pilih dunia untuk layar ini", Dump());
+            Run("tap Kembali", "wait 0.2", "key Escape", "wait 0.1", "key DownArrow", "key Return", "wait 0.1");
+            Assert.DoesNotContain("Tutup Virtual Anak?", Dump());
+            Assert.DoesNotContain("Pilih dunia untuk layar ini", Dump());
+            Assert.False(Engine.QuitRequested);
         }
 
         [Fact]
