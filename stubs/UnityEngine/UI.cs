@@ -77,7 +77,7 @@ namespace UnityEngine.EventSystems
             float bestScore = float.MaxValue;
             foreach (var s in UI.Selectable.allSelectablesArray)
             {
-                if (s.gameObject == from || !s.isActiveAndEnabled || !s.IsInteractable()) continue;
+                if (s.gameObject == from || !s.IsInteractable()) continue;
                 var d = Centre(s.transform) - at;
                 float along = d.x * way.x + d.y * way.y, score = along + 2 * Math.Abs(d.x * way.y - d.y * way.x);
                 if (along > 0 && score < bestScore) { bestScore = score; best = s; }
@@ -293,8 +293,11 @@ namespace UnityEngine.UI
             {
                 var le = c.GetComponent<LayoutElement>();
                 var size = c.rect.size;
-                if (le != null && le.enabled && le.preferredWidth >= 0) size.x = le.preferredWidth;
-                if (le != null && le.enabled && le.preferredHeight >= 0) size.y = le.preferredHeight;
+                if (le != null && le.enabled)
+                {
+                    if (le.preferredWidth >= 0) size.x = le.preferredWidth;
+                    if (le.preferredHeight >= 0) size.y = le.preferredHeight;
+                }
                 if (vertical && childForceExpandWidth) size.x = inner.x;
                 if (!vertical && childForceExpandHeight) size.y = inner.y;
                 return size;
