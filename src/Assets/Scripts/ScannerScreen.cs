@@ -379,7 +379,7 @@ namespace AlsaTor
         async void BuildStage()
         {
             ClearStage();
-            _stage = new GameObject("PreviewStage");
+            var stage = _stage = new GameObject("PreviewStage");
             var world = (_room.theme == "zoo" ? (World)_stage.AddComponent<ZooWorld>()
                                               : _stage.AddComponent<AquariumWorld>());
             world.Build(App.Cam);
@@ -388,7 +388,7 @@ namespace AlsaTor
             try
             {
                 var tex = await Api.Texture(info.texture);
-                if (_stage == null) return;
+                if (_stage == null || _stage != stage) return;   // a newer stage took over
                 var go = new GameObject("Preview", typeof(MeshFilter), typeof(MeshRenderer));
                 go.transform.SetParent(_stage.transform, false);
                 _preview = go.AddComponent<CreatureActorPreview>();
@@ -484,7 +484,9 @@ namespace AlsaTor
 
         async Task PickerAsync()
         {
-            var cfg = await Api.Config();
+            AppConfig cfg;
+            try { cfg = await Api.Config(); }
+            catch (ApiException e) { App.Toast(e.Message, true, 3.5f); return; }
             var scrim = Ui.Panel(_layer, "Picker", Palette.Scrim);
             scrim.gameObject.AddComponent<ModalGuard>();
             Ui.Stretch((RectTransform)scrim.transform, 0, 0, 0, 0);

@@ -63,7 +63,9 @@ namespace AlsaTor
                 || Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.JoystickButton0)
                 || Input.GetKeyDown(KeyCode.Tab))) return;
             Transform root = null;
-            foreach (var g in Object.FindObjectsByType<ModalGuard>(FindObjectsSortMode.None)) root = g.transform;
+            int order = 0;
+            foreach (var g in Object.FindObjectsByType<ModalGuard>(FindObjectsSortMode.None))
+                if (g.Order > order) { order = g.Order; root = g.transform; }
             First(root);
         }
     }
