@@ -1,4 +1,4 @@
-// Stand-in for the AlsaTor service, written from the app's calls (src/Scripts/Api.cs, DisplayScreen, ScannerScreen).
+// Stand-in for the AlsaTor service, written from the app's calls (src/Assets/Scripts/Api.cs, DisplayScreen, ScannerScreen).
 // Run: dotnet run --project stubs/AlsaTorServer -- --urls http://127.0.0.1:5080
 // In-process: var svc = await Service.StartAsync(); ... svc.Url, svc.Rooms.SetLicence(code, licence)
 using System;
