@@ -60,13 +60,13 @@ namespace AlsaTor
             Vector2 h = actor.Home;
             float bx = Mathf.Clamp(h.x * 0.45f + Random.Range(-1.5f, 1.5f),
                                    -w.HalfW * 0.55f, w.HalfW * 0.55f);
-            float by = _aquarium ? -w.HalfH + VanishTime : w.GroundBand.yMin + 0.55f;
+            float by = _aquarium ? -w.HalfH + 0.7f : w.GroundBand.yMin + 0.55f;
             _boxPos = new Vector2(bx, by);
 
             _rays = Sprite("rays", 2550, _boxH * 3.2f);
             _base = Sprite(_aquarium ? "chest_base" : "gift_base", 2600, _boxH * 0.62f);
             _lid = Sprite(_aquarium ? "chest_lid" : "gift_lid", 2610,
-                          _aquarium ? _boxH * 0.42f : _boxH * AppearTime);
+                          _aquarium ? _boxH * 0.42f : _boxH * 0.6f);
             _baseScale = _base.transform.localScale.x;
             _lidScale0 = _lid.transform.localScale.x;
             _rays.color = new Color(1f, 1f, 1f, 0f);
@@ -141,7 +141,7 @@ namespace AlsaTor
                     c + up * (baseH + lidH * (_aquarium ? 0.38f : 0.42f));
             }
 
-            _rays.transform.position = c + Vector3.up * (baseH * AppearTime);
+            _rays.transform.position = c + Vector3.up * (baseH * 0.6f);
         }
 
         void Update()
@@ -169,7 +169,7 @@ namespace AlsaTor
                         Layout((1f - OutBounce(a)) * 7f);    // 落ちてきてつぶれる
                         if (a > 0.36f && _tickTimer >= 0f)
                         {
-                            _w.Burst("poof", _boxPos, 8, 0.5f, Color.white, 2700, 1.6f, 0f, VanishTime);
+                            _w.Burst("poof", _boxPos, 8, 0.5f, Color.white, 2700, 1.6f, 0f, 0.7f);
                             _tickTimer = -1f;
                         }
                     }
@@ -196,7 +196,7 @@ namespace AlsaTor
                         var sp = _boxPos + new Vector2(Random.Range(-1f, 1f) * _boxH,
                                                        Random.Range(0.2f, 1.6f) * _boxH);
                         _w.Emit("star", sp, Vector2.up * 0.5f, Random.Range(0.15f, 0.3f),
-                                AppearTime, Confetti[Random.Range(0, Confetti.Length)],
+                                0.6f, Confetti[Random.Range(0, Confetti.Length)],
                                 2700, spin: Random.Range(-3f, 3f));
                     }
                     if (k >= 1f) Pop();
@@ -243,7 +243,6 @@ namespace AlsaTor
                     {
                         if (_w && _w.Cam) _w.Cam.transform.position = _camHome;
                         Destroy(gameObject);
-                        break;
                     }
                     break;
                 }
@@ -275,7 +274,7 @@ namespace AlsaTor
             if (_aquarium)
                 _w.Burst("bubble", c, 22, 0.35f, Color.white, 2800, 5f, -3f, 1.8f);
             else
-                _w.Burst("poof", c, 10, VanishTime, Color.white, 2590, 2.5f, 0f, 0.8f);
+                _w.Burst("poof", c, 10, 0.7f, Color.white, 2590, 2.5f, 0f, 0.8f);
 
             // 箱がはじけると画面が軽くゆれる
             _shake = 0.35f;
