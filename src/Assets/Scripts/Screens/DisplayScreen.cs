@@ -162,10 +162,10 @@ public class DisplayScreen : AppScreen {
         if (_labels) Ui.Clear(_labels);
         CloseDialogs();
         GameObject go = new GameObject("World");
-        _world = theme == "zoo" ? (World)go.AddComponent<ZooWorld>()
+        _world = theme == "zoo" ? go.AddComponent<ZooWorld>()
                                 : go.AddComponent<AquariumWorld>();
         _world.Build(App.Cam);
-        _world.OnDeleteTap = _deleteMode ? ConfirmDelete : (Action<CreatureActor>)null;
+        _world.OnDeleteTap = _deleteMode ? ConfirmDelete : null;
         _world.Announced += ShowRibbon;
         Music.Play(theme);
         if (!_labels) { _labels = Ui.Stretch(Ui.Rect(Root, "Labels"), 0, 0, 0, 0); _labels.SetAsFirstSibling(); }
@@ -187,20 +187,16 @@ public class DisplayScreen : AppScreen {
                 if (s.theme != _theme) { SetWorld(s.theme); BuildHud(); first = true; continue; }
                 // Karya yang tidak lagi "live" dihapus dari dunia; teksturnya
                 // dilepas setelah hewannya sempat pergi.
-                using (List<CreatureInfo>.Enumerator it =
-                       s.creatures.GetEnumerator()) {
-                    while (it.MoveNext()) {
-                        CreatureInfo c = it.Current;
-                        if (c.status == "live") {
-                            _gone.Remove(c.id);
-                            if (_world.Find(c.id) == null) _ = Spawn(c, !first);
-                        } else {
-                            _gone.Add(c.id);
-                            CreatureActor actor = _world.Find(c.id);
-                            _world.RemoveCreature(c.id, true);
-                            if (actor != null && c.source != "seed")
-                                Tween.Delay(1f, () => Api.Forget(c.texture));
-                        }
+                foreach (CreatureInfo c in s.creatures) {
+                    if (c.status == "live") {
+                        _gone.Remove(c.id);
+                        if (_world.Find(c.id) == null) _ = Spawn(c, !first);
+                    } else {
+                        _gone.Add(c.id);
+                        CreatureActor actor = _world.Find(c.id);
+                        _world.RemoveCreature(c.id, true);
+                        if (actor != null && c.source != "seed")
+                            Tween.Delay(1f, () => Api.Forget(c.texture));
                     }
                 }
                 _cursor = Math.Max(_cursor, s.cursor);
@@ -570,7 +566,7 @@ public class DisplayScreen : AppScreen {
 
     void SetDeleteMode(bool on) {
         _deleteMode = on;
-        if (_world) _world.OnDeleteTap = on ? (Action<CreatureActor>)ConfirmDelete : null;
+        if (_world) _world.OnDeleteTap = on ? ConfirmDelete : null;
         BuildHud();
         if (on) App.Toast("Ketuk hewan yang ingin dihapus.");
     }

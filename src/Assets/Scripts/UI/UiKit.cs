@@ -246,7 +246,7 @@ namespace AlsaTor
         {
             Tween.Stop(_c);
             float from = transform.localScale.x;
-            _c = Tween.Run(dur, k => { if (this) transform.localScale = Vector3.one * Mathf.LerpUnclamped(from, to, k); }, to < 1 ? (System.Func<float, float>)Ease.OutCubic : Ease.OutBack, null, this);
+            _c = Tween.Run(dur, k => { if (this) transform.localScale = Vector3.one * Mathf.LerpUnclamped(from, to, k); }, to < 1 ? Ease.OutCubic : Ease.OutBack, null, this);
         }
     }
 
