@@ -7,7 +7,7 @@ namespace AlsaTor
     // Background music, synthesized at runtime like Sfx - no audio files.
     // One shared AudioSource that fades in and ducks under sound effects.
     // Both themes share a C-major I-V-vi-IV progression. Aquarium has a slow
-    // pad, a music-box melody and bubbles; Ocean has a faster playful pluck
+    // pad, a music-box melody and bubbles; Zoo has a faster playful pluck
     // line with a shimmering surface.
     public class Music : MonoBehaviour
     {
@@ -130,7 +130,7 @@ namespace AlsaTor
                   + .5f * Mathf.Sin(2 * Mathf.PI * f * 1.002f * 2 * t)) * env;
         }
 
-        // Playful pluck for the ocean theme.
+        // Playful pluck for the zoo theme.
         private static float Pluck(float t, float f)
         {
             return Mathf.Exp(-t * 6) * Mathf.Clamp01(t * 600) *
@@ -159,7 +159,7 @@ namespace AlsaTor
             float dur = bars * 4 * beat;     // 20s exactly, so the loop is seamless
             var buf = new float[Mathf.RoundToInt(dur * Rate)];
 
-            // Aquarium sits a fourth below ocean so the two melodies don't collide.
+            // Aquarium sits a fourth below zoo so the two melodies don't collide.
             int shift = aquarium ? -5 : 0;
 
             var rnd = new System.Random(aquarium ? 11 : 23);
@@ -172,9 +172,9 @@ namespace AlsaTor
 
                 // Sub-bass two octaves under the chord root, struck on the
                 // downbeat and again on beat three.
-                int bassOct = aquarium ? 0 : 7; // ocean steps up a fifth on beat three
+                int bassStep = aquarium ? 0 : 7; // zoo steps up a fifth on beat three
                 Note(buf, start,            beat * 2, chord[0] - 24 + shift,           aquarium ? .18f : .22f, Bass);
-                Note(buf, start + beat * 2, beat * 2, chord[0] - 24 + shift + bassOct, aquarium ? .14f : .20f, Bass);
+                Note(buf, start + beat * 2, beat * 2, chord[0] - 24 + shift + bassStep, aquarium ? .14f : .20f, Bass);
 
                 if (aquarium)
                 {
@@ -192,7 +192,7 @@ namespace AlsaTor
                 }
 
                 // Melody: 8 eighth-note slots per bar. Aquarium plays a slow
-                // music-box melody with more rests; ocean runs a playful pluck
+                // music-box melody with more rests; zoo runs a playful pluck
                 // line with gaps for breath.
                 for (int e = 0; e < 8; e++)
                 {
@@ -231,7 +231,7 @@ namespace AlsaTor
             }
             else
             {
-                // Ocean: a little surface shimmer instead of bubbles.
+                // Zoo: a little surface shimmer instead of bubbles.
                 for (int i = 0; i < 12; i++)
                 {
                     float at = (float)rnd.NextDouble() * dur;

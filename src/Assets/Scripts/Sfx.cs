@@ -244,7 +244,7 @@ namespace AlsaTor
         }
 
         // A tap on open water: a quieter version of the theme's own sound.
-        // Aquarium uses a bubble; ocean reuses the twinkle.
+        // Aquarium uses a bubble; zoo reuses the twinkle.
         public static void TapEmpty(string theme)
         {
             Init();
