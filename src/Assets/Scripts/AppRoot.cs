@@ -58,18 +58,18 @@ namespace AlsaTor
                 DontDestroyOnLoad(new GameObject("EventSystem",
                     typeof(UnityEngine.EventSystems.EventSystem), typeof(UnityEngine.EventSystems.StandaloneInputModule)));
 
-            var go2 = new GameObject("Canvas", typeof(RectTransform));
-            DontDestroyOnLoad(go2);
-            Canvas = go2.AddComponent<Canvas>();
+            var canvasGo = new GameObject("Canvas", typeof(RectTransform));
+            DontDestroyOnLoad(canvasGo);
+            Canvas = canvasGo.AddComponent<Canvas>();
             Canvas.renderMode = RenderMode.ScreenSpaceOverlay;
             Canvas.sortingOrder = 10;
-            _scaler = go2.AddComponent<CanvasScaler>();
+            _scaler = canvasGo.AddComponent<CanvasScaler>();
             _scaler.uiScaleMode = CanvasScaler.ScaleMode.ScaleWithScreenSize;
             _scaler.screenMatchMode = CanvasScaler.ScreenMatchMode.MatchWidthOrHeight;
-            go2.AddComponent<GraphicRaycaster>();
+            canvasGo.AddComponent<GraphicRaycaster>();
 
-            UiRoot = Ui.Stretch(Ui.Rect(go2.transform, "Screens"), 0, 0, 0, 0);
-            _toastLayer = Ui.Stretch(Ui.Rect(go2.transform, "Toasts"), 0, 0, 0, 0);
+            UiRoot = Ui.Stretch(Ui.Rect(canvasGo.transform, "Screens"), 0, 0, 0, 0);
+            _toastLayer = Ui.Stretch(Ui.Rect(canvasGo.transform, "Toasts"), 0, 0, 0, 0);
             ApplyScaler();
         }
 

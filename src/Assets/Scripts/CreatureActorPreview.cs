@@ -45,8 +45,8 @@ namespace AlsaTor
             float height = cam.orthographicSize * 2f, width = height * cam.aspect;
             float corridor = portrait ? width * 0.85f : width * 0.5f;
             float space = portrait ? height * 0.32f : height * 0.6f;
-            float area = _mesh.Rig.bounds.w / Mathf.Max(1, _mesh.Rig.bounds.h);
-            float fit = Mathf.Min(space, corridor / area);
+            float ratio = _mesh.Rig.bounds.w / Mathf.Max(1, _mesh.Rig.bounds.h);
+            float fit = Mathf.Min(space, corridor / ratio);
             _fitScale = fit;
             Vector2 home = portrait ? new Vector2(0, height * 0.18f) : new Vector2(-width * 0.2f, -0.2f);
             _home = _ground ? new Vector3(home.x, home.y - fit / 2, 0) : new Vector3(home.x, home.y, 0);

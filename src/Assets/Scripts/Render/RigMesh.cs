@@ -172,15 +172,15 @@ namespace AlsaTor
             for (int b = 0; b < bones.Count; b++)
             {
                 var bone = bones[b];
-                var rotation = new Vector2(bone.head[0], bone.head[1]);
+                var head = new Vector2(bone.head[0], bone.head[1]);
                 if (bone.parent < 0)
                 {
-                    _m[b] = Affine.Around(rotation, _pose.rootAngle + _pose.angles[b],
+                    _m[b] = Affine.Around(head, _pose.rootAngle + _pose.angles[b],
                                           _pose.rootScale, _pose.rootOffset);
                 }
                 else
                 {
-                    var local = Affine.Around(rotation, _pose.angles[b],
+                    var local = Affine.Around(head, _pose.angles[b],
                                               Vector2.one, Vector2.zero);
                     _m[b] = _m[bone.parent] * local;
                 }

@@ -25,7 +25,7 @@ namespace AlsaTor
             var es = EventSystem.current;
             if (es == null) return;
             Selectable best = null;
-            float best_score = float.MaxValue;
+            float bestScore = float.MaxValue;
             foreach (var s in Selectable.allSelectablesArray)
             {
                 if (!Usable(s)) continue;
@@ -33,7 +33,7 @@ namespace AlsaTor
                 if (s is InputField) continue;  //  typing fields aren't menu stops
                 var p = s.transform.position;
                 float score = -p.y * 4 + p.x;
-                if (score < best_score) { best_score = score; best = s; }
+                if (score < bestScore) { bestScore = score; best = s; }
             }
             if (best != null) es.SetSelectedGameObject(best.gameObject, new BaseEventData(es));
         }

@@ -29,8 +29,7 @@ namespace AlsaTor
                 ray.transform.localScale = new Vector3(ray.transform.localScale.x * Random.Range(1.2f, 2.2f), ray.transform.localScale.y, 1);
                 _rays.Add(ray);
             }
-            float sand_h = 2.2f;
-            Cover("aq_sand", new Rect(-HalfW - 0.2f, -HalfH - 0.1f, HalfW * 2 + 0.4f, sand_h), -40);
+            Cover("aq_sand", new Rect(-HalfW - 0.2f, -HalfH - 0.1f, HalfW * 2 + 0.4f, 2.2f), -40);
             //  Rocks hug the sand line; flipped pairings break the mirror pattern.
             Prop("aq_rock", new Vector2(-HalfW * 0.72f, -HalfH + 1.55f), 1.6f, -35);
             Prop("aq_rock", new Vector2(HalfW * 0.55f, -HalfH + 1.5f), 1.3f, -35).flipX = true;
@@ -43,11 +42,11 @@ namespace AlsaTor
                 for (int i = 0; i < n; i++)
                 {
                     float x = Mathf.Lerp(-HalfW + 0.5f, HalfW - 0.5f, (i + Random.Range(-0.3f, 0.3f)) / Mathf.Max(1, n - 1));
-                    bool voided = i % 4 == 1;
-                    float y = -HalfH + (voided ? 0.15f : 1.1f) + Random.Range(-0.15f, 0.15f);
-                    float h = voided ? Random.Range(2.2f, 3.2f) : Random.Range(2.5f, 4.4f);
+                    bool front = i % 4 == 1;
+                    float y = -HalfH + (front ? 0.15f : 1.1f) + Random.Range(-0.15f, 0.15f);
+                    float h = front ? Random.Range(2.2f, 3.2f) : Random.Range(2.5f, 4.4f);
                     var tint = Color.Lerp(Color.white, Palette.Hex("#7fe0c2"), Random.value * 0.5f);
-                    Sway("aq_seaweed", new Vector2(x, y), h, voided ? 2600 : -20, Random.Range(0.25f, 0.45f), Random.Range(0.8f, 1.3f), tint);
+                    Sway("aq_seaweed", new Vector2(x, y), h, front ? 2600 : -20, Random.Range(0.25f, 0.45f), Random.Range(0.8f, 1.3f), tint);
                     if (i % 2 == 0) _vents.Add(new Vector2(x, y + 0.3f));
                 }
             }
