@@ -25,7 +25,7 @@ namespace AlsaTor
     /// <summary>Awaiter untuk AsyncOperation.</summary>
     public static class AsyncOperationAwaiter
     {
-        public static System.Runtime.CompilerServices.TaskAwaiter<bool> GetAwaiter(this AsyncOperation op)
+        public static TaskAwaiter<bool> GetAwaiter(this AsyncOperation op)
         {
             var tcs = new TaskCompletionSource<bool>();
             if (op.isDone) tcs.SetResult(true);

@@ -1,7 +1,5 @@
-using System;
 using UnityEngine;
 using UnityEngine.UI;
-using Newtonsoft.Json.Linq;
 
 namespace AlsaTor {
   public class CreatureActor : MonoBehaviour {

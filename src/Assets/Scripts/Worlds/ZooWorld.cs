@@ -1,8 +1,5 @@
-using System;
 using System.Collections.Generic;
-using Newtonsoft.Json.Linq;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace AlsaTor
 {
