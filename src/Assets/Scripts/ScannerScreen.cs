@@ -418,16 +418,15 @@ namespace AlsaTor
             {
                 Ui.Place(panel, new Vector2(1, 0.5f), new Vector2(-36, -40), new Vector2(720, 980));
             }
-            var box = panel;
-            Ui.VStack(box, 22, TextAnchor.UpperCenter, 40);
+            Ui.VStack(panel, 22, TextAnchor.UpperCenter, 40);
 
             // Shows the species once chosen, otherwise asks for it.
-            Ui.Size(Ui.Label(box, _speciesChosen
+            Ui.Size(Ui.Label(panel, _speciesChosen
                     ? $"<b>{_species?.name ?? _scan.creature.speciesName}</b>"
                     : "<b>Hewan apa ini?</b>",
                 54, Palette.Ink, TextAnchor.MiddleCenter), -1, 70);
 
-            var tools = Ui.Rect(box, "Tools");
+            var tools = Ui.Rect(panel, "Tools");
             Ui.Size(tools, -1, 104);
             Ui.HStack(tools, 18, TextAnchor.MiddleCenter);
             Ui.Size(Ui.Button(tools, "Balik", Palette.Sky, Palette.Ink, () => Adjust(null, true), "ic_flip", 32, 40), 200, 100);
@@ -435,19 +434,19 @@ namespace AlsaTor
                 Ui.Size(Ui.Button(tools, "Ganti hewan", Palette.Sun, Palette.Ink, OpenSpeciesPicker, "ic_paw", 32, 40), 300, 100);
             Ui.Size(Ui.Button(tools, "Ulangi", Palette.White, Palette.Ink, () => Go(Step.Camera), "ic_retake", 32, 40), 220, 100);
 
-            Ui.Size(Ui.Label(box, "Nama pembuat (opsional)", 30, Palette.InkSoft), -1, 40);
-            _nameField = Ui.Input(box, "contoh: Aisyah 2B", 42);
+            Ui.Size(Ui.Label(panel, "Nama pembuat (opsional)", 30, Palette.InkSoft), -1, 40);
+            _nameField = Ui.Input(panel, "contoh: Aisyah 2B", 42);
             _nameField.characterLimit = 30;
             _nameField.text = _typedName;
             _nameField.onValueChanged.AddListener(v => _typedName = v);
             Ui.Size(_nameField, -1, 110);
 
             // Shown when the licence asks for consent before a name is shown.
-            if (_room.licence != null && _room.licence.consentRequired) ConsentToggle(box);
+            if (_room.licence != null && _room.licence.consentRequired) ConsentToggle(panel);
 
-            Ui.Size(Ui.Button(box, "Kirim ke layar!", Palette.Grape, Palette.White,
+            Ui.Size(Ui.Button(panel, "Kirim ke layar!", Palette.Grape, Palette.White,
                 () => Release(), "ic_send", 48, 40), -1, 130);
-            Ui.PopIn(box);
+            Ui.PopIn(panel);
 
             // When the server could not place it, ask the child rather than guess.
             if (_askSpecies)
