@@ -224,7 +224,7 @@ public class DisplayScreen : AppScreen {
     // sudah diganti.
     async Task Spawn(CreatureInfo c, bool arriving) {
         if (!_loading.Add(c.id)) return;
-        World world = _world;  // değişince bu gelen hayvan muhtemelen artık lazım değil
+        World world = _world;  // kalau dunianya berganti, hewan ini mungkin tidak diperlukan lagi
         try {
             // Rig dan gambar dimuat bersamaan; kalau gagal dicoba lagi hingga empat kali.
             for (int attempt = 0; attempt < 4; attempt++) {

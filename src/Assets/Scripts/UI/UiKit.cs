@@ -225,7 +225,7 @@ namespace AlsaTor
         bool _focused;
 
         public void OnPointerDown(PointerEventData e) { Animate(Press, 0.08f); }
-        public void OnPointerUp(PointerEventData e) { Animate(_focused ? Focus_ : 1f, 0.35f); }
+        public void OnPointerUp(PointerEventData e) { Animate(_focused ? FocusScale : 1f, 0.35f); }
         public void OnSelect(BaseEventData e)
         {
             if (e is PointerEventData) return; //  mouse hover isn't keyboard focus
@@ -236,11 +236,11 @@ namespace AlsaTor
                 _ring.effectColor = Palette.Sun; _ring.effectDistance = new Vector2(8, -8); _ring.useGraphicAlpha = false;
             }
             _ring.enabled = true;
-            Animate(Focus_, 0.25f);
+            Animate(FocusScale, 0.25f);
         }
         public void OnDeselect(BaseEventData e) { _focused = false; if (_ring != null) _ring.enabled = false; Animate(1f, 0.2f); }
-        public void OnSubmit(BaseEventData e) { Animate(Press, 0.06f); Tween.Delay(0.08f, () => { if (this) Animate(_focused ? Focus_ : 1f, 0.3f); }, this); }
-        const float Press = 0.92f, Focus_ = 1.08f;
+        public void OnSubmit(BaseEventData e) { Animate(Press, 0.06f); Tween.Delay(0.08f, () => { if (this) Animate(_focused ? FocusScale : 1f, 0.3f); }, this); }
+        const float Press = 0.92f, FocusScale = 1.08f;
 
         void Animate(float to, float dur)
         {
