@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Networking;
 using UnityEngine.UI;
-using Task = System.Threading.Tasks.Task;
+using System.Threading.Tasks;
 
 // Layar yang dipajang di sekolah. Punya kode sendiri, memilih dunia sendiri,
 // lalu menampilkan karya siswa yang dikirim lewat QR atau kode layar.
@@ -229,8 +229,8 @@ public class DisplayScreen : AppScreen {
             // Rig dan gambar dimuat bersamaan; kalau gagal dicoba lagi hingga empat kali.
             for (int attempt = 0; attempt < 4; attempt++) {
                 try {
-                    System.Threading.Tasks.Task<RigData> r = Api.Rig(c.rig);
-                    System.Threading.Tasks.Task<Texture2D> t = Api.Texture(c.texture);
+                    Task<RigData> r = Api.Rig(c.rig);
+                    Task<Texture2D> t = Api.Texture(c.texture);
                     RigData rig = await r;
                     Texture2D tex = await t;
 
