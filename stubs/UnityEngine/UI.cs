@@ -69,7 +69,8 @@ namespace UnityEngine.EventSystems
                 }
         }
 
-        /// <summary>The usable Selectable that lies that way with the least distance, sideways distance counting double.</summary>
+        /// <summary>The usable Selectable that lies that way with the least distance, sideways distance counting double.
+        /// "That way" means by more than half a pixel: rounding can put a control beside it a hair off.</summary>
         static UI.Selectable Nearest(GameObject from, Vector2 way)
         {
             var at = Centre(from.transform);
@@ -80,7 +81,7 @@ namespace UnityEngine.EventSystems
                 if (s.gameObject == from || !s.IsInteractable()) continue;
                 var d = Centre(s.transform) - at;
                 float along = d.x * way.x + d.y * way.y, score = along + 2 * Math.Abs(d.x * way.y - d.y * way.x);
-                if (along > 0 && score < bestScore) { bestScore = score; best = s; }
+                if (along > 0.5f && score < bestScore) { bestScore = score; best = s; }
             }
             return best;
         }
